@@ -272,6 +272,8 @@ namespace ThunderStore
 		[STAThread]
 		static void Main() 
 		{
+			ThreadExceptionHandler eh = new ThreadExceptionHandler();
+			Application.ThreadException += new ThreadExceptionEventHandler(eh.Application_ThreadException);
 			Application.Run(new Form1());
 		}
 
