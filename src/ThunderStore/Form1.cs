@@ -312,9 +312,9 @@ namespace ThunderStore
 				DoLogActivity ("Input Folder " + InputFolder + " Not Found! " );
 				// This falls back to the first "*.default" profile under %APPDATA%. It throws if
 				// the Profiles folder is missing or holds no such profile.
-				string p = System.Environment.GetEnvironmentVariable("APPDATA") +"\\Thunderbird\\Profiles\\";
+				string p = System.Environment.GetEnvironmentVariable("APPDATA") +"\\Thunderbird\\Profiles\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);
 				string [] pd = System.IO.Directory.GetDirectories(p, "*.default");
-				InputFolder = pd[0] + "\\Mail\\Local Folders\\";
+				InputFolder = pd[0] + "\\Mail\\Local Folders\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);
 				DoLogActivity ("Input Folder " + InputFolder + " Was Found! " );
 			}
 
@@ -359,9 +359,9 @@ namespace ThunderStore
 				if ( fi.Name == "Inbox" && fi.Extension != ".sbd" && !IncludeInBox)
 					continue;
 
-				// The path relative to the input root, ending in a backslash, is recreated under
-				// OutputFolder. This depends on InputFolder ending in a backslash.
-				thispath = fi.Directory + "\\";
+				// The path relative to the input root, ending in a directory separator, is recreated
+				// under OutputFolder. This depends on InputFolder ending in a directory separator.
+				thispath = fi.Directory.ToString() + System.IO.Path.DirectorySeparatorChar;
 				if ( thispath.Length > InputFolder.Length )
 					thisOffsetPath = thispath.Substring(InputFolder.Length) ;
 				else
@@ -431,19 +431,19 @@ namespace ThunderStore
 			// is not numeric throws out of DoParse.
 			intYr  = (short) Convert.ToInt16 (datearr[4 + adder]) ;
 
-			// Each Length test guards index 5, 6 or 7 plus adder. When adder is 0, a one-short
-			// array still reaches past the end.
-			if (		datearr.Length > 4)
+			// Each Length test guards the index that it reads, so a missing hour, minute or second
+			// counts as 0.
+			if (		datearr.Length > 5 + adder)
 				intHr  = (short) Convert.ToInt16 (datearr[5 + adder]) ;
 			else
 				intHr = 0;
 
-			if (		datearr.Length > 5)
+			if (		datearr.Length > 6 + adder)
 				intMin = (short) Convert.ToInt16 (datearr[6 + adder]) ;
 			else
 				intMin = 0;
 
-			if (		datearr.Length > 6)
+			if (		datearr.Length > 7 + adder)
 				intSec = (short) Convert.ToInt16 (datearr[7 + adder]) ;
 			else
 				intSec = 0;
@@ -454,7 +454,7 @@ namespace ThunderStore
 				intSec = 59;
 
 			// Two-digit years map to 00-49 as 2000-2049 and 50-99 as 1950-1999. A three-digit year
-			// such as 102 becomes 2082, because 1980 is added.
+			// is 1900 plus the year, so 102 is 2002.
 			if ( intYr < 1900)
 			{
 				if ( intYr < 50)
@@ -462,7 +462,7 @@ namespace ThunderStore
 				else if ( intYr < 100)
 					intYr = intYr + 1900; 
 				else
-					intYr = intYr + 1980; 
+					intYr = intYr + 1900; 
 			}
 			else if ( intYr > 2100 )
 				intYr = 2099;
@@ -647,15 +647,15 @@ namespace ThunderStore
 					FixPathString(ref thisFileName);
 					// The file name comes from the subject and the date only. A second message
 					// with the same subject and date is dropped, because its temp file is deleted.
-					if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+"\\"+thisFileName+".eml" ))
+					if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml" ))
 						System.IO.File.Delete(TempFileName);
 					else
 					{
 						if ( System.IO.File.Exists(TempFileName))
-							System.IO.File.Move(TempFileName, OutputFolder+thisOffsetPath+thisFile+"\\"+thisFileName+".eml");
+							System.IO.File.Move(TempFileName, OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml");
 
-						if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+"\\"+thisFileName+".eml") )
-							System.IO.File.SetLastWriteTime(OutputFolder+thisOffsetPath+thisFile+"\\"+thisFileName+".eml", new System.DateTime(intYr,intMon,intDay, intHr, intMin , intSec  ) );
+						if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml") )
+							System.IO.File.SetLastWriteTime(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml", new System.DateTime(intYr,intMon,intDay, intHr, intMin , intSec  ) );
 						else
 							if ( ! QuietMode )
 								MessageBox.Show ("Warning! did not sucessfully move!" );
@@ -690,10 +690,13 @@ namespace ThunderStore
 
 			thisFileName = SubjectString+"_"+DateString;
 			FixPathString(ref thisFileName);
-			if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+"\\"+thisFileName+".eml" ))
+			if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml" ))
 				System.IO.File.Delete(TempFileName);
 			else
-				System.IO.File.Move(TempFileName, OutputFolder+thisOffsetPath+thisFile+"\\"+thisFileName+".eml");
+			{
+				System.IO.File.Move(TempFileName, OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml");
+				System.IO.File.SetLastWriteTime(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml", new System.DateTime(intYr,intMon,intDay, intHr, intMin , intSec  ) );
+			}
 
 			// This stamps the output folder last, so a later run compares the mailbox against the
 			// time this pass finished.
@@ -809,8 +812,8 @@ namespace ThunderStore
 				else if ( arguments[i].StartsWith("-InputFolder=")  && PlusMode)
 				{
 					// Length - 14 drops the final character of the value, as well as the
-					// 13-character prefix, before a backslash is appended.
-					InputFolder = arguments[i].Substring(13, arguments[i].Length - 14) + "\\";
+					// 13-character prefix, before a directory separator is appended.
+					InputFolder = arguments[i].Substring(13, arguments[i].Length - 14) + System.IO.Path.DirectorySeparatorChar;
 					DoLogActivity ("InputFolder From Command Line : " + InputFolder);
 					if ( ! System.IO.Directory.Exists(InputFolder)   )
 						Close();

@@ -22,9 +22,9 @@ namespace Utility.BrowseForFolder
 
             String str;
             str = myFolderBrowser.DirectoryPath;
-            // Appends a trailing backslash only to a non-empty path, so "C:\Temp" becomes
-            // "C:\Temp\", while an empty result from a cancelled dialog stays empty.
-            if ( str.Length > 0 && str.Substring(str.Length - 1, 1) != "\\") str += "\\";
+            // Appends a trailing directory separator only to a non-empty path, so "C:\Temp" becomes
+            // "C:\Temp\" on Windows, while an empty result from a cancelled dialog stays empty.
+            if ( str.Length > 0 && str.Substring(str.Length - 1, 1) != System.IO.Path.DirectorySeparatorChar.ToString()) str += System.IO.Path.DirectorySeparatorChar;
             return str;
         }
 
