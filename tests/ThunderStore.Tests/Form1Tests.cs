@@ -185,5 +185,15 @@ namespace ThunderStore.Tests
 			Assert.Equal(new DateTime(2002, 1, 2, 3, 4, 5), date("Date: 2 Jan 102 03:04:05"));
 			Assert.Equal(new DateTime(1980, 1, 1, 12, 59, 59), date("Date: someday"));
 		}
+
+		[Fact]
+		public void ExecThroughCmdShellRunsTheCommandThroughComspec()
+		{
+			Environment.SetEnvironmentVariable("COMSPEC", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/cmd"));
+			Form1.ExecThroughCmdShell("echo ran > part && mv part ran.txt");
+			string ran = Path.Combine(home, "ran.txt");
+			Assert.True(System.Threading.SpinWait.SpinUntil(() => File.Exists(ran), 10000));
+			Assert.Equal("ran\n", File.ReadAllText(ran));
+		}
 	}
 }
