@@ -310,12 +310,18 @@ namespace ThunderStore
 			if ( !  System.IO.Directory.Exists(InputFolder) )
 			{
 				DoLogActivity ("Input Folder " + InputFolder + " Not Found! " );
-				// This falls back to the first "*.default" profile under %APPDATA%. It throws if
-				// the Profiles folder is missing or holds no such profile.
+				// This falls back to the first "*.default" profile under %APPDATA%. When the
+				// Profiles folder is missing or holds no such profile, the hard coded default
+				// below is tried.
 				string p = System.Environment.GetEnvironmentVariable("APPDATA") +"\\Thunderbird\\Profiles\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);
-				string [] pd = System.IO.Directory.GetDirectories(p, "*.default");
-				InputFolder = pd[0] + "\\Mail\\Local Folders\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);
-				DoLogActivity ("Input Folder " + InputFolder + " Was Found! " );
+				string [] pd = new string [0];
+				if ( System.IO.Directory.Exists(p) )
+					pd = System.IO.Directory.GetDirectories(p, "*.default");
+				if ( pd.Length > 0 )
+				{
+					InputFolder = pd[0] + "\\Mail\\Local Folders\\".Replace('\\', System.IO.Path.DirectorySeparatorChar);
+					DoLogActivity ("Input Folder " + InputFolder + " Was Found! " );
+				}
 			}
 
 			// hard coded last default

@@ -71,7 +71,7 @@ namespace ThunderStore.Tests
 		[Fact]
 		public void StoreWithoutProfileShowsApplicationErrorAndAbortExits()
 		{
-			string seen = null;
+			System.Collections.Generic.List<string> seen = new System.Collections.Generic.List<string>();
 			int ticks = 0;
 			Timer click = new Timer(), answer = new Timer();
 			click.Tick += delegate
@@ -87,7 +87,7 @@ namespace ThunderStore.Tests
 				foreach (Form f in Application.OpenForms)
 					if (!(f is Form1))
 					{
-						seen = f.Text;
+						seen.Add(f.Text);
 						f.DialogResult = DialogResult.Abort;
 						return;
 					}
@@ -96,7 +96,9 @@ namespace ThunderStore.Tests
 			};
 			click.Start();
 			typeof(Form1).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-			Assert.Equal("Application Error", seen);
+			// The missing input folder is first reported in a box with no caption, and the hard
+			// coded default is tried before the error dialog.
+			Assert.Equal(new[] { "", "Application Error" }, seen);
 		}
 
 		[Fact]
