@@ -606,16 +606,16 @@ namespace ThunderStore
 			
 			TempFileName = System.IO.Path.GetTempFileName();
 			FileStream fs = new FileStream( TempFileName, FileMode.OpenOrCreate, FileAccess.Write);
-			StreamWriter sw = new StreamWriter(fs);
+			StreamWriter sw = new StreamWriter(fs, Encoding.GetEncoding(28591));
 			
 			FoundSubject = false;
 			FoundDate = false;
 			SubjectString = "(no subject)";
 			DateString = "(no date)";
 
-			// The mailbox is read as ASCII, so bytes above 127 are not kept when the text is
-			// written back to the .eml files.
-			StreamReader sr = new StreamReader( InputFolder+thisOffsetPath+thisFile ,Encoding.ASCII);
+			// The mailbox is read, and the .eml files written, as Latin-1, which maps each byte to
+			// one character and back, so 8-bit text and raw bytes are kept as they are.
+			StreamReader sr = new StreamReader( InputFolder+thisOffsetPath+thisFile ,Encoding.GetEncoding(28591));
 			while ( (input = sr.ReadLine()) != null )
 			{
 				if ( input.StartsWith("Subject:") && !FoundSubject)
@@ -671,7 +671,7 @@ namespace ThunderStore
 
 					TempFileName = System.IO.Path.GetTempFileName();
 					fs = new FileStream( TempFileName, FileMode.OpenOrCreate, FileAccess.Write);
-					sw = new StreamWriter(fs);
+					sw = new StreamWriter(fs, Encoding.GetEncoding(28591));
 					
 					FoundSubject = false;
 					FoundDate = false;

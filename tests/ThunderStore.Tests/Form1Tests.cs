@@ -104,7 +104,7 @@ namespace ThunderStore.Tests
 		[Fact]
 		public void QuietRunArchivesEachMessageStampedWithItsDate()
 		{
-			Mail("Saved", Message("Hello there", "Tue, 05 Mar 2002 14:03:07 +0000", "Body one")
+			Mail("Saved", Message("Hello there", "Tue, 05 Mar 2002 14:03:07 +0000", "Grüße, café")
 				+ Message("Second", "Wed, 06 Mar 2002 09:15", "Body two"));
 			Mail("Saved.msf", "index");
 			Mail("Inbox", Message("In", "05 Mar 2002 14:03:07", "in"));
@@ -118,7 +118,7 @@ namespace ThunderStore.Tests
 				Assert.True(run.WaitForExit(60000));
 
 			string first = Path.Combine(Output("Saved"), "Subject__Hello_there_Date__Tue__05_Mar_2002_14_03_07__0000.eml");
-			Assert.Equal("Subject: Hello there\nDate: Tue, 05 Mar 2002 14:03:07 +0000\n\nBody one\n", File.ReadAllText(first));
+			Assert.Equal("Subject: Hello there\nDate: Tue, 05 Mar 2002 14:03:07 +0000\n\nGrüße, café\n", File.ReadAllText(first));
 			Assert.Equal(new DateTime(2002, 3, 5, 14, 3, 7), File.GetLastWriteTime(first));
 			string last = Path.Combine(Output("Saved"), "Subject__Second_Date__Wed__06_Mar_2002_09_15.eml");
 			Assert.Equal(new DateTime(2002, 3, 6, 9, 15, 0), File.GetLastWriteTime(last));
