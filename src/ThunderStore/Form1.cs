@@ -633,8 +633,8 @@ namespace ThunderStore
 				
 				// A "From - " line marks the start of the next message. Everything written so far
 				// belongs to the message before it, and the separator line itself is not copied
-				// into any file. If the first line is a separator, the first file written holds no
-				// message.
+				// into any file. An empty part, as before a mailbox's first separator, is deleted
+				// rather than archived.
 				if ( input.StartsWith("From - "))
 				{
 					
@@ -653,7 +653,7 @@ namespace ThunderStore
 					FixPathString(ref thisFileName);
 					// The file name comes from the subject and the date only. A second message
 					// with the same subject and date is dropped, because its temp file is deleted.
-					if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml" ))
+					if ( System.IO.File.Exists(OutputFolder+thisOffsetPath+thisFile+System.IO.Path.DirectorySeparatorChar+thisFileName+".eml" ) || new System.IO.FileInfo(TempFileName).Length == 0 )
 						System.IO.File.Delete(TempFileName);
 					else
 					{
@@ -677,6 +677,8 @@ namespace ThunderStore
 					FoundDate = false;
 					SubjectString = "(no subject)";
 					DateString = "(no date)";
+					intYr = 1999; intMon = 12; intDay = 31;
+					intHr = 23; intMin = 59; intSec = 59;
 				}
 				else
 					sw.WriteLine (input);
@@ -726,7 +728,7 @@ namespace ThunderStore
 				this.Cursor = Cursors.WaitCursor;
 
 			if (! QuietMode )
-				listBox1.ResetText();
+				listBox1.Items.Clear();
 
 			GetOutPutLocation (ref OutputFolder);
 			DoLogActivity ("Output Folder : " + OutputFolder);
