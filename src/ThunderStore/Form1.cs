@@ -407,7 +407,7 @@ namespace ThunderStore
 			int adder = -1;
 			try 
 			{
-				intDay = (short) Convert.ToInt16 (datearr[1]) ;
+				intDay = Convert.ToInt16 (datearr[1]) ;
 			}
 			catch
 			{
@@ -418,7 +418,7 @@ namespace ThunderStore
 			// the method returns, so the month switch below never runs.
 			try 
 			{
-				intDay = (short) Convert.ToInt16 (datearr[2 + adder]) ;
+				intDay = Convert.ToInt16 (datearr[2 + adder]) ;
 			}
 			catch
 			{
@@ -435,22 +435,22 @@ namespace ThunderStore
 
 			// This and the later conversions are not guarded, so a year, hour or minute token that
 			// is not numeric throws out of DoParse.
-			intYr  = (short) Convert.ToInt16 (datearr[4 + adder]) ;
+			intYr  = Convert.ToInt16 (datearr[4 + adder]) ;
 
 			// Each Length test guards the index that it reads, so a missing hour, minute or second
 			// counts as 0.
 			if (		datearr.Length > 5 + adder)
-				intHr  = (short) Convert.ToInt16 (datearr[5 + adder]) ;
+				intHr  = Convert.ToInt16 (datearr[5 + adder]) ;
 			else
 				intHr = 0;
 
 			if (		datearr.Length > 6 + adder)
-				intMin = (short) Convert.ToInt16 (datearr[6 + adder]) ;
+				intMin = Convert.ToInt16 (datearr[6 + adder]) ;
 			else
 				intMin = 0;
 
 			if (		datearr.Length > 7 + adder)
-				intSec = (short) Convert.ToInt16 (datearr[7 + adder]) ;
+				intSec = Convert.ToInt16 (datearr[7 + adder]) ;
 			else
 				intSec = 0;
 
