@@ -459,14 +459,12 @@ namespace ThunderStore
 			if ( intSec > 59 )
 				intSec = 59;
 
-			// Two-digit years map to 00-49 as 2000-2049 and 50-99 as 1950-1999. A three-digit year
-			// is 1900 plus the year, so 102 is 2002.
+			// Years 00-49 map to 2000-2049. Any other year below 1900 is 1900 plus the year, so
+			// 50-99 map to 1950-1999 and 102 is 2002.
 			if ( intYr < 1900)
 			{
 				if ( intYr < 50)
 					intYr = intYr + 2000; 
-				else if ( intYr < 100)
-					intYr = intYr + 1900; 
 				else
 					intYr = intYr + 1900; 
 			}
