@@ -110,7 +110,7 @@ namespace ThunderStore
 			this.OutLocation1.Size = new System.Drawing.Size(288, 20);
 			this.OutLocation1.TabIndex = 0;
 			this.OutLocation1.Text = @"c:\ThunderStor\";
-			this.OutLocation1.TextChanged += new System.EventHandler(this.textBox1_TextChanged);
+			this.OutLocation1.TextChanged += new System.EventHandler(this.OutLocation1_TextChanged);
 			// 
 			// button1
 			// 
@@ -152,7 +152,7 @@ namespace ThunderStore
 			this.InputLocation1.Size = new System.Drawing.Size(288, 20);
 			this.InputLocation1.TabIndex = 3;
 			this.InputLocation1.Text = "ThunderBird Default Folder";
-			this.InputLocation1.TextChanged += new System.EventHandler(this.textBox2_TextChanged);
+			this.InputLocation1.TextChanged += new System.EventHandler(this.InputLocation1_TextChanged);
 			// 
 			// groupBox2
 			// 
@@ -748,12 +748,12 @@ namespace ThunderStore
 			DoLogActivity ("completed : " + DateTime.Now);
 		}
 
-		private void textBox1_TextChanged(object sender, System.EventArgs e)
+		private void OutLocation1_TextChanged(object sender, System.EventArgs e)
 		{
 		
 		}
 
-		private void textBox2_TextChanged(object sender, System.EventArgs e)
+		private void InputLocation1_TextChanged(object sender, System.EventArgs e)
 		{
 		
 		}
