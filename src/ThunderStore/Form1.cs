@@ -602,18 +602,19 @@ namespace ThunderStore
 				DoLogActivity ("Created Folder :" + thisdir.FullName);
 			}
 			
+			// The mailbox is read, and the .eml files written, as Latin-1, which maps each byte to
+			// one character and back, so 8-bit text and raw bytes are kept as they are.
+			Encoding latin1 = Encoding.GetEncoding(28591);
 			TempFileName = System.IO.Path.GetTempFileName();
 			FileStream fs = new FileStream( TempFileName, FileMode.OpenOrCreate, FileAccess.Write);
-			StreamWriter sw = new StreamWriter(fs, Encoding.GetEncoding(28591));
+			StreamWriter sw = new StreamWriter(fs, latin1);
 			
 			FoundSubject = false;
 			FoundDate = false;
 			SubjectString = "(no subject)";
 			DateString = "(no date)";
 
-			// The mailbox is read, and the .eml files written, as Latin-1, which maps each byte to
-			// one character and back, so 8-bit text and raw bytes are kept as they are.
-			StreamReader sr = new StreamReader( InputFolder+thisOffsetPath+thisFile ,Encoding.GetEncoding(28591));
+			StreamReader sr = new StreamReader( InputFolder+thisOffsetPath+thisFile ,latin1);
 			while ( (input = sr.ReadLine()) != null )
 			{
 				if ( input.StartsWith("Subject:") && !FoundSubject)
@@ -669,7 +670,7 @@ namespace ThunderStore
 
 					TempFileName = System.IO.Path.GetTempFileName();
 					fs = new FileStream( TempFileName, FileMode.OpenOrCreate, FileAccess.Write);
-					sw = new StreamWriter(fs, Encoding.GetEncoding(28591));
+					sw = new StreamWriter(fs, latin1);
 					
 					FoundSubject = false;
 					FoundDate = false;
